@@ -276,7 +276,7 @@ namespace Realglobalreports
 
                 if (Regex.IsMatch(loException.StackTrace, @"\d"))
                     if (Regex.Match(loException.StackTrace, @"\d").Index > 0)
-                        lnLineNumber = Convert.ToInt32(loException.StackTrace.Substring(loException.StackTrace.IndexOf("LN", 0) + 6));
+                        int.TryParse(loException.StackTrace.Substring(loException.StackTrace.IndexOf("LN", 0) + 6), out lnLineNumber);
 
                 loLdcommon.gcErrormessage = "ERROR: " + loException.Message + Environment.NewLine
                                             + "EXECUTING PROGRAM: " + MethodInfo.GetCurrentMethod().Name
@@ -346,7 +346,7 @@ namespace Realglobalreports
                                         + "    VALIDITY,  ");
                         lcSPstring = (lcSPstring
                                         + "    PAYOUT_PERIOD, "
-                                        + "    CLIENTCODE,  ");
+                                        + "    DF.CLIENTCODE,  ");
                         if ((tnEntireproduct == 1))
                         {
                             lcSPstring = (lcSPstring + "    PRODUCTCODE,  ");
@@ -417,7 +417,7 @@ namespace Realglobalreports
                 int lnLineNumber = 0;
                 if (Regex.IsMatch(loException.StackTrace, @"\d"))
                     if (Regex.Match(loException.StackTrace, @"\d").Index > 0)
-                        lnLineNumber = Convert.ToInt32(loException.StackTrace.Substring(loException.StackTrace.IndexOf("LN", 0) + 6));
+                        int.TryParse(loException.StackTrace.Substring(loException.StackTrace.IndexOf("LN", 0) + 6), out lnLineNumber);
                 loLdcommon.gcErrormessage = "ERROR: " + loException.Message + Environment.NewLine
                                             + "EXECUTING PROGRAM: " + MethodInfo.GetCurrentMethod().Name
                                             + "LineNumber: " + lnLineNumber.ToString();
