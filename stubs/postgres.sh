@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 
-command -v pg_ctlcluster >/dev/null || { apt-get update -q && apt-get install -yq postgresql; }
+dpkg -s postgresql >/dev/null 2>&1 || { apt-get update -q && apt-get install -yq postgresql; }
 service postgresql start >/dev/null
 
 lsql() { PGOPTIONS=--client-min-messages=warning runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 "$@"; }
