@@ -54,7 +54,7 @@ namespace Realglobalreports
                                     int lnJ = 0;
                                     if (((loLdcommon.gaSubbranchho.Length <= 75)) | (loLdcommon.gnIndividuallogin == 1))
                                     {
-                                        lcSession = " and cc.branchcode in ( ";
+                                        lcSession = " and B.BRANCHCODE in ( ";
 
                                         for (lnJ = 0; (lnJ <= (loLdcommon.gaSubbranchho.Length - 1)); lnJ++)
                                         {
@@ -72,13 +72,17 @@ namespace Realglobalreports
                                                     break;
                                                 }
                                             }
+                                            else
+                                            {
+                                                lcSession = lcSession + " ) ";
+                                            }
                                         }
                                     }
                                     else
                                     {
-                                        lcSession = " and cc.firmnumber =";
+                                        lcSession = " and a.firmnumber =";
                                         lcSession = ((((((lcSession + " ") + loLdcommon.gcFirmnumber) + " and   ")
-                                                        + " cc.branchcode in ( select distinct branchcode from users  where user_id ='")
+                                                        + " B.BRANCHCODE in ( select distinct branchcode from users  where user_id ='")
                                                         + loLdcommon.gcUserid)
                                                         + "' ) "
 
@@ -94,7 +98,7 @@ namespace Realglobalreports
                                                     | (loLdcommon.gnCrossdealerfilter == 1)))
                                     {
                                         lnJ = 0;
-                                        lcSessionfilter = (lcSessionfilter + " and f.reportunder in (1");
+                                        lcSessionfilter = (lcSessionfilter + " and A.REPORT_UNDER in (1");
                                         for (lnJ = 0; (lnJ <= (loLdcommon.gaSubbranchcode.Length - 1)); lnJ++)
                                         {
                                             if ((loLdcommon.gnFamilyfilter == 1))
@@ -126,7 +130,7 @@ namespace Realglobalreports
                                                                 lcSessionfilter = ((lcSessionfilter + ",") + loLdcommon.gaSubbranchcode[lnJ]) + "";
                                                                 lcSessionfilter = (((lcSessionfilter + ", '!")
                                                                                 + loLdcommon.gaSubbranchcode[lnJ])
-                                                                                + "')");
+                                                                                + "'");
                                                             }
                                                             else
                                                             {
@@ -152,30 +156,31 @@ namespace Realglobalreports
                                             }
                                             if (((lnJ + 1) <= (loLdcommon.gaSubbranchcode.Length - 1)))
                                             {
-                                                if (loLdcommon.gaSubbranchcode[(lnJ + 1)].Trim() != string.Empty)
-                                                {
-                                                    lcSessionfilter = (lcSessionfilter + ",");
-                                                }
-                                                else
+                                                if (loLdcommon.gaSubbranchcode[(lnJ + 1)].Trim() == string.Empty)
                                                 {
                                                     lcSessionfilter = lcSessionfilter + " ) ";
                                                     break;
                                                 }
                                             }
+                                            else
+                                            {
+                                                lcSessionfilter = lcSessionfilter + " ) ";
+                                            }
                                         }
+                                        lcSession = lcSession + lcSessionfilter;
                                     }
 
                                 }
                                 else
                                 {
-                                    lcSession = ((" and f.reportunder = '" + loLdcommon.gcBranchcode) + "'");
+                                    lcSession = ((" and A.REPORT_UNDER = '" + loLdcommon.gcBranchcode) + "'");
                                 }
                             }
                         }
                         if (tnAngleselection == 3 & !string.IsNullOrWhiteSpace(tcClientcode))
                         {
                             string modifiedinputstrings = loLdcommon.Inputstringsplitter(tcClientcode, 44);
-                            lcSession = lcSession + modifiedinputstrings;
+                            lcSession = lcSession + " and B.FAMILY_WARD in " + modifiedinputstrings;
                         }
                         if ((tnAngleselection == 1))
                         {
@@ -185,8 +190,18 @@ namespace Realglobalreports
                                             + " ,GET_OTHER_INFO(A.FIRM_NUMBER,RPAD(A.REPORT_UNDER,15,' ')) FAMILY_NAME , GET_OTHER_INFO(A.FIRM_NUMBER,B.FAMILY_WARD) WARD_NAME  ");
                             lcSPstring = lcSPstring + "  from OVERALLWRAPLEDGER cb " + "   inner join clientmaster a on a.firmnumber='" +
                                                 loLdcommon.gcFirmnumber + "'";
+                            lcSPstring = (lcSPstring
+                                            + " and a.clientcode=cb.clientcode and cb.firmnumber=a.firmnumber inner join BROKERMASTER B on A.BROKER_WARD=B.BROKER_WARD ");
+                            lcSPstring = (lcSPstring
+                                            + " and A.REPORT_UNDER=B.BROKER_UNDER  and A.BROKER_TYPE = B.BROKER_TYPE  ");
+                            lcSPstring = (lcSPstring
+                                            + " LEFT JOIN   USERS E ON   B.FAMILY_WARD=E.WARD AND B.FIRM_NUMBER=E.FIRM_NUMBER  AND E.BRANCHCODE=B.BRANCHCODE ");
+                            lcSPstring = (lcSPstring
+                                            + " inner join scripgroup c on cb.firmnumber=c.firmnumber and cb.exchangecode=c.exchangecode ");
+                            lcSPstring = (lcSPstring
+                                            + " and cb.scripcode =c.scripcode and c.productcode = cb.productcode  ");
                             lcSPstring = (lcSPstring +
-                                " and B.FAMILY_WARD='" + EscapeSqlLiteral(tcClientcode) + "'");
+                                " WHERE B.FAMILY_WARD='" + EscapeSqlLiteral(tcClientcode) + "'");
                             lcSPstring = (lcSPstring + " " + lcSession + "   " +
                                 " GROUP BY c.scripdesc,E.USER_ID,B. FAMILY_WARD,A.FIRM_NUMBER,A.REPORT_UNDER ");
                         }
@@ -199,57 +214,59 @@ namespace Realglobalreports
                                 lcSPstring = (lcSPstring +
                                                 " FROM (select   c.scripdesc scrip_desc ,E.USER_ID, SUM(CB.AMOUNT_CLIENT1-CB.AMOUNT_CLIENT2) AS VALUE ");
                                 lcSPstring = (lcSPstring + " ,B.BROKER_UNDER BRANCH_UNDER ");
+                                lcSPstring = (lcSPstring
+                                                + " ,B.BROKER_WARD FAMILY_WARD ,GET_OTHER_INFO(A.FIRM_NUMBER,RPAD(A.REPORT_UNDER,15)) BRANCH_UNDER_NAME ");
+                                lcSPstring = (lcSPstring +
+                                                " ,GET_OTHER_INFO(A.FIRM_NUMBER,RPAD(A.REPORT_UNDER,15,' ')) WARD_NAME,           "
+                                + " GET_OTHER_INFO(A.FIRM_NUMBER,A.BROKER_WARD) DISPLAY_ORDER");
                                 lcSPstring = (lcSPstring + "  from OVERALLWRAPLEDGER cb " + "   inner join clientmaster a on a.firmnumber='" +
                                 loLdcommon.gcFirmnumber + "' ");
-                                lcSPstring = (lcSPstring + " and B.FAMILY_WARD='" + EscapeSqlLiteral(tcClientcode) + "'");
-                                lcSPstring = (lcSPstring + " " + lcSession + "   ");
-                                lcSPstring = (lcSPstring + " GROUP BY B.BROKER_UNDER,GET_OTHER_INFO(A.FIRM_NUMBER,A.BROKER_WARD),A.BROKER_WARD, ");
-                                lcSPstring = (lcSPstring + " GET_OTHER_INFO(A.FIRM_NUMBER,RPAD(A.REPORT_UNDER,15,' ')),GET_OTHER_INFO(A.FIRM_NUMBER,RPAD(A.REPORT_UNDER,15)), ");
-                                lcSPstring = (lcSPstring + " B.BROKER_UNDER,B.BROKER_WARD, ");
-                                lcSPstring = (lcSPstring + "c.scripdesc,E.USER_ID,B. FAMILY_WARD,A.FIRM_NUMBER,A.REPORT_UNDER ");
-                                lcSPstring = lcSPstring + " ) WHERE VALUE <>0 ";
+                                lcSPstring = (lcSPstring
+                                                + " and a.clientcode=cb.clientcode and cb.firmnumber=a.firmnumber inner join BROKERMASTER B on A.CLIENT_TYPE=B.BROKER_TYPE ");
                                 lcSPstring = (lcSPstring
                                                 + " and A.BROKER_WARD=B.BROKER_WARD and A.REPORT_UNDER=B.BROKER_UNDER  and A.BROKER_TYPE = B.BROKER_TYPE  ");
-                                lcSPstring = (lcSPstring
-                                                + " and a.clientcode=cb.clientcode and cb.firmnumber=a.firmnumber and A.CLIENT_TYPE=B.BROKER_TYPE ");
                                 lcSPstring = (lcSPstring
                                                 + " LEFT JOIN   USERS E ON   B.FAMILY_WARD=E.WARD AND B.FIRM_NUMBER=E.FIRM_NUMBER  AND E.BRANCHCODE=B.BRANCHCODE ");
                                 lcSPstring = (lcSPstring
                                                 + " inner join scripgroup c on cb.firmnumber=c.firmnumber and cb.exchangecode=c.exchangecode ");
                                 lcSPstring = (lcSPstring
                                                 + " and cb.scripcode =c.scripcode and c.productcode = cb.productcode  ");
-                                lcSPstring = (lcSPstring
-                                                + " ,B.BROKER_WARD FAMILY_WARD ,GET_OTHER_INFO(A.FIRM_NUMBER,RPAD(A.REPORT_UNDER,15)) BRANCH_UNDER_NAME ");
-                                lcSPstring = (lcSPstring +
-                                                " ,GET_OTHER_INFO(A.FIRM_NUMBER,RPAD(A.REPORT_UNDER,15,' ')) WARD_NAME,           "
-                                + " GET_OTHER_INFO(A.FIRM_NUMBER,A.BROKER_WARD) DISPLAY_ORDER");
                                 lcSPstring = (lcSPstring + "  WHERE B.FIRM_NUMBER='" + loLdcommon.gcFirmnumber + "'");
+                                lcSPstring = (lcSPstring + " and B.FAMILY_WARD='" + EscapeSqlLiteral(tcClientcode) + "'");
+                                lcSPstring = (lcSPstring + " " + lcSession + "   ");
+                                lcSPstring = (lcSPstring + " GROUP BY B.BROKER_UNDER,GET_OTHER_INFO(A.FIRM_NUMBER,A.BROKER_WARD),A.BROKER_WARD, ");
+                                lcSPstring = (lcSPstring + " GET_OTHER_INFO(A.FIRM_NUMBER,RPAD(A.REPORT_UNDER,15,' ')),GET_OTHER_INFO(A.FIRM_NUMBER,RPAD(A.REPORT_UNDER,15)), ");
+                                lcSPstring = (lcSPstring + " B.BROKER_UNDER,B.BROKER_WARD, ");
+                                lcSPstring = (lcSPstring + "c.scripdesc,E.USER_ID,B. FAMILY_WARD,A.FIRM_NUMBER,A.REPORT_UNDER ");
+                                lcSPstring = lcSPstring + " ) E WHERE VALUE <>0 ";
                             }
                             else
                             {
                                 lcSPstring = (lcSPstring
-                                                + " select DISTINCT SCRIP_DESC , USER_ID , VALUE  ");
+                                                + " select DISTINCT SCRIP_DESC , USER_ID , VALUE , DISPLAY_ORDER ");
                                 lcSPstring = (lcSPstring +
-                     " select c.scripdesc ,E.USER_ID, SUM(CB.AMOUNT_CLIENT1-CB.AMOUNT_CLIENT2) AS VALUE,B.BROKER_UNDER BRANCH_UNDER                 "
+                     " FROM (select c.scripdesc scrip_desc ,E.USER_ID, SUM(CB.AMOUNT_CLIENT1-CB.AMOUNT_CLIENT2) AS VALUE,B.BROKER_UNDER BRANCH_UNDER                 "
 
                                 );
-                                lcSPstring = (lcSPstring + " ,B.BROKER_UNDER BRANCH_UNDER ");
+                                lcSPstring = (lcSPstring + " ,GET_OTHER_INFO(A.FIRM_NUMBER, A.BROKER_WARD) DISPLAY_ORDER ");
                                 lcSPstring = lcSPstring + "  from OVERALLWRAPLEDGER cb " + "   inner join clientmaster a on a.firmnumber='" +
                                 loLdcommon.gcFirmnumber + "'";
-                                lcSPstring = (lcSPstring + " " + lcSession + "   ");
-                                lcSPstring = (lcSPstring + " GROUP BY B.BROKER_UNDER,GET_OTHER_INFO(A.FIRM_NUMBER,A.BROKER_WARD),A.BROKER_WARD, ");
-                                lcSPstring = (lcSPstring + " GROUP BY c.scripdesc,E.USER_ID,B. FAMILY_WARD,A.FIRM_NUMBER,A.REPORT_UNDER, ");
-                                lcSPstring = (lcSPstring + " B.BROKER_UNDER  ,GET_OTHER_INFO(A.FIRM_NUMBER, A.BROKER_WARD) ");
                                 lcSPstring = (lcSPstring
-                                            + " and a.clientcode=cb.clientcode and cb.firmnumber=a.firmnumber and A.BROKER_TYPE = B.BROKER_TYPE ");
+                                            + " and a.clientcode=cb.clientcode and cb.firmnumber=a.firmnumber inner join BROKERMASTER B on A.BROKER_WARD=B.BROKER_WARD ");
+                                lcSPstring = (lcSPstring
+                                                + " and A.REPORT_UNDER=B.BROKER_UNDER  and A.BROKER_TYPE = B.BROKER_TYPE  ");
                                 lcSPstring = (lcSPstring
                                                 + " LEFT JOIN   USERS E ON   B.FAMILY_WARD=E.WARD AND B.FIRM_NUMBER=E.FIRM_NUMBER  AND E.BRANCHCODE=B.BRANCHCODE ");
                                 lcSPstring = (lcSPstring
                                                 + " inner join scripgroup c on cb.firmnumber=c.firmnumber and cb.exchangecode=c.exchangecode "
                                                 + " and cb.scripcode =c.scripcode ");
                                 lcSPstring = (lcSPstring + "  WHERE B.FIRM_NUMBER='" + loLdcommon.gcFirmnumber + "'");
-                                lcSPstring = (lcSPstring + " ) E LEFT OUTER JOIN  ( ");
-                                lcSPstring = lcSPstring + " )  OW ON E.TYPE = OW.BROKER_TYPE  ORDER BY DISPLAY_ORDER";
+                                lcSPstring = (lcSPstring + " " + lcSession + "   ");
+                                lcSPstring = (lcSPstring + " GROUP BY B.BROKER_UNDER,GET_OTHER_INFO(A.FIRM_NUMBER,A.BROKER_WARD),A.BROKER_WARD, ");
+                                lcSPstring = (lcSPstring + " c.scripdesc,E.USER_ID,B. FAMILY_WARD,A.FIRM_NUMBER,A.REPORT_UNDER, ");
+                                lcSPstring = (lcSPstring + " B.BROKER_UNDER  ,GET_OTHER_INFO(A.FIRM_NUMBER, A.BROKER_WARD) ");
+                                lcSPstring = (lcSPstring + " ) E ");
+                                lcSPstring = lcSPstring + "  ORDER BY DISPLAY_ORDER";
                             }
                         }
 

@@ -16,16 +16,18 @@ namespace Elbetro.Tests
         private const string gcConnectionstring = "Host=localhost;Username=postgres;Password=postgres;Database=backend";
 
         // Families: C1 Sharma (W1), C2 Anand (W2), C3 Anand but a margin account, C4 Gupta (W3).
+        // Wrap ledger: C1 and C3 under 101 and broker ward W1 (family ward FW1, branch BR1), C2 under 102 and W2 (FW2, BR2).
         public RealglobaldetailsTests()
         {
             using (NpgsqlConnection loConn = new NpgsqlConnection(gcConnectionstring))
             {
                 loConn.Open();
                 new NpgsqlCommand(@"
-                    TRUNCATE EXCHANGEMASTER, SUBCATEGORYMASTER, OTHER_INFO, CLIENTMASTER, DEALERACCOUNTING, DEALERFOACCOUNTING, DEALERCOACCOUNTING;
+                    TRUNCATE BROKERMASTER, USERS, SCRIPGROUP, OVERALLWRAPLEDGER, EXCHANGEMASTER, SUBCATEGORYMASTER, OTHER_INFO, CLIENTMASTER, DEALERACCOUNTING, DEALERFOACCOUNTING, DEALERCOACCOUNTING;
                     INSERT INTO EXCHANGEMASTER VALUES ('F1','NSE'), ('F1','FO'), ('F1','MCX');
                     INSERT INTO SUBCATEGORYMASTER VALUES (50,'I1');
-                    INSERT INTO OTHER_INFO VALUES ('F1','W1','W','Sharma family'), ('F1','W2','W','Anand family'), ('F1','W3','W','Gupta family');
+                    INSERT INTO OTHER_INFO VALUES ('F1','W1','W','Sharma family'), ('F1','W2','W','Anand family'), ('F1','W3','W','Gupta family'),
+                        ('F1','FW1','F','Ward one'), ('F1',RPAD('101',15),'B','Branch 101');
                     INSERT INTO CLIENTMASTER (FIRMNUMBER, CLIENTCODE, INTRODUCER_CODE, REAL_FAMILY_WARD, MARGIN_ACCOUNT)
                         VALUES ('F1','C1','I1','W1',0), ('F1','C2','I1','W2',0), ('F1','C3','I1','W2',1), ('F1','C4','I1','W3',0);
                     INSERT INTO DEALERACCOUNTING VALUES
@@ -34,6 +36,12 @@ namespace Elbetro.Tests
                         (3,'X','2026-01-01','C2','NSE','EQ','TCS','2026-05-01','2026-05-31',1,2,3),
                         (4,'A','2026-01-01','C3','NSE','EQ','TCS','2026-05-01','2026-05-31',1,2,3),
                         (7,'A','2026-01-01','C4','NSE','EQ','ITC','2026-08-01','2026-08-31',4,5,6);
+                    UPDATE CLIENTMASTER SET FIRM_NUMBER = 'F1', BROKER_TYPE = 'D', CLIENT_TYPE = 'D',
+                        REPORT_UNDER = CASE CLIENTCODE WHEN 'C2' THEN 102 ELSE 101 END, BROKER_WARD = CASE CLIENTCODE WHEN 'C2' THEN 'W2' ELSE 'W1' END;
+                    INSERT INTO BROKERMASTER VALUES ('F1','BR1',101,'W1','D','FW1'), ('F1','BR2',102,'W2','D','FW2');
+                    INSERT INTO USERS VALUES ('U1','F1','BR1','FW1'), ('U2','F1','BR2','FW2');
+                    INSERT INTO SCRIPGROUP VALUES ('F1','NSE','EQ','INFY','Infosys'), ('F1','NSE','EQ','TCS','Tata Consultancy');
+                    INSERT INTO OVERALLWRAPLEDGER VALUES ('F1','C1','NSE','EQ','INFY',100,30), ('F1','C3','NSE','EQ','INFY',50,0), ('F1','C2','NSE','EQ','TCS',20,5);
                     INSERT INTO DEALERFOACCOUNTING VALUES (5,'A','2026-01-01','C2','FO','FUT','NIFTY','2026-06-01','2026-06-30',5,6,7);
                     INSERT INTO DEALERCOACCOUNTING VALUES (6,'A','2026-01-01','C2','MCX','COM','GOLD','2026-07-01','2026-07-31',8,9,10);", loConn).ExecuteNonQuery();
             }
@@ -92,6 +100,39 @@ namespace Elbetro.Tests
 
             loData = Balance(Session(true), 1, string.Empty, 1, "Sharma family, Anand family", " AND REAL_FAMILY_NAME IN ");
             Assert.Equal(new[] { "C2", "C2", "C1" }, Column(loData, "clientcode"));
+        }
+
+        [Fact]
+        public void getRealfamilydetails_gives_the_ledger_values_of_family_wards_by_angle()
+        {
+            using (Realglobaldetails loReport = new Realglobaldetails())
+            {
+                ldclasslibrary loLdcommon = Session(true);
+                DataTable loData = loReport.getRealfamilydetails(1, 0, loLdcommon, "FW1");
+                Assert.Equal("RecordCount: 1", loLdcommon.gcErrormessage);
+                Assert.Equal("Infosys U1 120.00 FW1 Branch 101 Ward one", string.Join(" ", loData.Rows[0].ItemArray));
+
+                loData = loReport.getRealfamilydetails(2, 0, Session(true), "FW2");
+                Assert.Equal(new[] { "Tata Consultancy U2 15.00" }, loData.Rows.Cast<DataRow>().Select(loRow => string.Join(" ", loRow.ItemArray)));
+
+                loData = loReport.getRealfamilydetails(3, 0, Session(true), "FW1, FW2");
+                Assert.Equal(new[] { "Tata Consultancy", "Infosys" }, Column(loData, "scrip_desc"));
+            }
+        }
+
+        [Fact]
+        public void getRealfamilydetails_limits_a_branch_login_to_its_sub_branches_and_filter()
+        {
+            ldclasslibrary loLdcommon = Session(true);
+            loLdcommon.gcBranchid = "S1";
+            loLdcommon.gnSubho = 1;
+            loLdcommon.gaSubbranchho = new[] { "BR1", "BR2" };
+            loLdcommon.gnFamilyfilter = 1;
+            loLdcommon.gaSubbranchcode = new[] { "101", "103" };
+            using (Realglobaldetails loReport = new Realglobaldetails())
+            {
+                Assert.Equal(new[] { "Infosys" }, Column(loReport.getRealfamilydetails(3, 0, loLdcommon, string.Empty), "scrip_desc"));
+            }
         }
 
         [Fact]
