@@ -274,8 +274,7 @@ namespace Realglobalreports
                         loLdcommon.moDataadapter = new OracleDataAdapter(lcSPstring, loLdcommon.gcConn);
                         loVendordata = new System.Data.DataTable();
 
-                        int lnResult;
-                        lnResult = loLdcommon.moDataadapter.Fill(loVendordata);
+                        loLdcommon.moDataadapter.Fill(loVendordata);
                         loLdcommon.gcErrormessage = "RecordCount: " + Convert.ToString(loVendordata.Rows.Count);
 
                         if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -418,7 +417,7 @@ namespace Realglobalreports
                         lcSPstring = (lcSPstring + " ");
 
                         loLdcommon.moDataadapter = new OracleDataAdapter(lcSPstring, loLdcommon.gcConn);
-                        int lnResult = loLdcommon.moDataadapter.Fill(loOwledgerdata);
+                        loLdcommon.moDataadapter.Fill(loOwledgerdata);
                         loLdcommon.gcErrormessage = "RecordCount: " + loOwledgerdata.Rows.Count.ToString();
                         lcSPstring = null;
 
