@@ -270,19 +270,19 @@ namespace Realglobalreports
                             }
                         }
 
-                        DataTable loVendordata;
+                        DataTable loFamilydetails;
                         loLdcommon.moDataadapter = new OracleDataAdapter(lcSPstring, loLdcommon.gcConn);
-                        loVendordata = new System.Data.DataTable();
+                        loFamilydetails = new System.Data.DataTable();
 
-                        loLdcommon.moDataadapter.Fill(loVendordata);
-                        loLdcommon.gcErrormessage = "RecordCount: " + Convert.ToString(loVendordata.Rows.Count);
+                        loLdcommon.moDataadapter.Fill(loFamilydetails);
+                        loLdcommon.gcErrormessage = "RecordCount: " + Convert.ToString(loFamilydetails.Rows.Count);
 
                         if (loLdcommon.gcConn.State == ConnectionState.Open)
                             loLdcommon.gcConn.Close();
 
                         lcSPstring = null;
 
-                        return loVendordata;
+                        return loFamilydetails;
                     }
                 }
             }
