@@ -344,8 +344,8 @@ namespace Realglobalreports
                     else
                     {
 
-                        string loMargin = string.Empty;
-                        string loExchange = "";
+                        string lcMargin = string.Empty;
+                        string lcExchange = "";
 
                         string lcRealfamilyfilter = loLdcommon.Inputstringsplitter(tcRealfamilyfilter, 44);
 
@@ -353,7 +353,7 @@ namespace Realglobalreports
 
                         if (tnEntireexchange == 0)
                         {
-                            loExchange = " and df.EXCHANGECODE in (" + tcExchangecode.Replace("'Z'", "'FO'") + ") ";
+                            lcExchange = " and df.EXCHANGECODE in (" + tcExchangecode.Replace("'Z'", "'FO'") + ") ";
                         }
 
 
@@ -406,7 +406,7 @@ namespace Realglobalreports
                                         " AND  df.exchangecode=EM.EXCHANGECODE    WHERE VALIDITY='A' AND FROMDATE<=TO_DATE('" + tdEnddate.ToString("dd/MMM/yyyy") + "','DD/MON/YYYY')  ");
                         lcSPstring = (lcSPstring +
                                         "    AND PAYOUT_PERIOD=TO_DATE('" + loLdcommon.gcFinancialyear.Substring(0, 4) + "','yyyy')  ");
-                        lcSPstring = (lcSPstring + "  " + loMargin + loExchange + tcMainString + lcRealfamilyfilter);
+                        lcSPstring = (lcSPstring + "  " + lcMargin + lcExchange + tcMainString + lcRealfamilyfilter);
                         lcSPstring = (lcSPstring +
                                         "    ORDER BY Real_Family_Name ");
                         if ((tnEntireproduct == 0))
